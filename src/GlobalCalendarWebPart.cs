@@ -194,7 +194,11 @@ namespace GlobalCalendarWebPart
                
                 foreach (SPRoleAssignment rol in web.RoleAssignments)
                 {
-                    SPGroup grupo = (SPGroup)rol.Member;
+                    if (rol.Member is SPUser && ((SPUser)rol.Member).LoginName == UsuarioActual.LoginName)
+                        return true;
+                    SPGroup grupo = rol.Member as SPGroup;
+                    if (grupo == null)
+                        continue;
                     foreach (SPUser usuario in grupo.Users)
                     {
                         if (usuario.LoginName == UsuarioActual.LoginName)

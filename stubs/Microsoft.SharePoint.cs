@@ -56,6 +56,8 @@ namespace Microsoft.SharePoint
             Url = (string)web.Attribute("Url");
             Name = (string)web.Attribute("Name");
             Title = (string)web.Attribute("Title");
+            foreach (string login in ((string)web.Attribute("Users") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                RoleAssignments.Add(new SPRoleAssignment { Member = new SPUser { LoginName = login.Trim() } });
             SPGroup group = new SPGroup();
             foreach (string login in ((string)web.Attribute("Members")).Split(','))
                 group.Users.Add(new SPUser { LoginName = login.Trim() });

@@ -12,6 +12,7 @@ public class GlobalCalendarTests
         Assert.Contains("<a href=\"/sales/Lists/Calendar/DispForm.aspx?ID=1\">Trade fair</a> | 2026-12-15T00:00:00 | 2026-12-15T23:59:00 (end date: True) | Barcelona | Stand 12 | all day: True | recurrence: False", html);
         Assert.DoesNotContain("Interviews", html);
         Assert.DoesNotContain("Budget", html);
+        Assert.Contains("Trade fair", Program.Run("site.xml", "jordi", "", ""));
     }
 
     [Fact]
