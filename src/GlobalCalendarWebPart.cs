@@ -60,33 +60,38 @@ namespace GlobalCalendarWebPart
 
         private void AddCalendar()
         {
-            Microsoft.SharePoint.SPSite actSite = new Microsoft.SharePoint.SPSite(SPContext.Current.Web.Url);
-            SPWebCollection allSubSites = actSite.AllWebs;
-            DataTable siteData;
-            SPCalendarView calendar = new SPCalendarView();
-            calendar.ViewType = GetCalendarType(Page.Request["CalendarPeriod"]);
-
-
-            SPCalendarItemCollection calItems = new SPCalendarItemCollection();
-
-
-            char[] delim = { ',' };
-            string[] siteSExc;
-            siteSExc = _sitesExclosos.Split(delim);
-
-
-            foreach(SPWeb web in allSubSites)
+            using (Microsoft.SharePoint.SPSite actSite = new Microsoft.SharePoint.SPSite(SPContext.Current.Web.Url))
             {
-                if(EsUsuarioConPermisos(web) && !EstaAquestSiteExclos(web,siteSExc))
-                {
-                    siteData = GetQueryData(web);
-                    GetCalendarItems(web, siteData, ref calItems);
-                }
-            }
-            calendar.DataSource = calItems;
-            calendar.DataBind();
+                SPWebCollection allSubSites = actSite.AllWebs;
+                DataTable siteData;
+                SPCalendarView calendar = new SPCalendarView();
+                calendar.ViewType = GetCalendarType(Page.Request["CalendarPeriod"]);
 
-            this.Controls.Add(calendar);
+
+                SPCalendarItemCollection calItems = new SPCalendarItemCollection();
+
+
+                char[] delim = { ',' };
+                string[] siteSExc;
+                siteSExc = _sitesExclosos.Split(delim);
+
+
+                foreach(SPWeb web in allSubSites)
+                {
+                    using (web)
+                    {
+                        if(EsUsuarioConPermisos(web) && !EstaAquestSiteExclos(web,siteSExc))
+                        {
+                            siteData = GetQueryData(web);
+                            GetCalendarItems(web, siteData, ref calItems);
+                        }
+                    }
+                }
+                calendar.DataSource = calItems;
+                calendar.DataBind();
+
+                this.Controls.Add(calendar);
+            }
         }
 
 

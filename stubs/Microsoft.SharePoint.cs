@@ -26,9 +26,10 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPSite
+    public class SPSite : IDisposable
     {
         public static string ContentFile;
+        public static int Disposed; // sites and webs disposed so far
         public SPWebCollection AllWebs = new SPWebCollection();
         public bool CatchAccessDeniedException { get; set; }
 
@@ -38,11 +39,13 @@ namespace Microsoft.SharePoint
             foreach (XElement web in XDocument.Load(ContentFile).Root.Elements("Web"))
                 AllWebs.Add(new SPWeb(this, web));
         }
+
+        public void Dispose() => Disposed++;
     }
 
     public class SPWebCollection : List<SPWeb> { }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         public SPSite Site;
         public string Url, Name, Title;
@@ -65,6 +68,8 @@ namespace Microsoft.SharePoint
             foreach (XElement list in web.Elements("List"))
                 Lists.Add(new SPList(new Uri(Url).AbsolutePath.TrimEnd('/') + "/Lists/" + (string)list.Attribute("Title"), list.Elements("Item")));
         }
+
+        public void Dispose() => SPSite.Disposed++;
 
         public DataTable GetSiteData(SPSiteDataQuery query)
         {
