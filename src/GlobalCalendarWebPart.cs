@@ -100,7 +100,6 @@ namespace GlobalCalendarWebPart
 
         private DataTable GetQueryData(SPWeb web)
         {
-            SPListCollection spLists = web.Lists;
             SPSiteDataQuery query = new SPSiteDataQuery();
             StringBuilder listConstruct = new StringBuilder();
 
